@@ -17,7 +17,7 @@ namespace Renvolix
     {
         const string DefaultSite = "https://updates.example";
         const string LaunchToken = "Kq7mX2vR9d";
-        const string SelfName = "Updater.exe";
+        internal const string SelfName = "Updater.exe";
         const string PackedSuffix = ".gz";
         const string InfoSuffix = ".gz.info";
 
