@@ -13,8 +13,6 @@ namespace Renvolix
         [STAThread]
         static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             if (string.Equals(Path.GetFileName(Application.ExecutablePath), UpdaterForm.SelfName,
                 StringComparison.OrdinalIgnoreCase))
                 Application.Run(new UpdaterForm(args));

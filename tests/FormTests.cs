@@ -78,6 +78,7 @@ namespace Renvolix.Tests
             Environment.SetEnvironmentVariable("MONO_PATH", Host.Build);
             using (InstallForm form = new InstallForm(args, "http://127.0.0.1", null))
                 Install(form, chosen);
+            Environment.SetEnvironmentVariable("MONO_PATH", null);
             string exe = Path.Combine(target, "Updater.exe");
             Assert.Equal(File.ReadAllBytes(Application.ExecutablePath), File.ReadAllBytes(exe));
             Assert.Contains("URL=" + new Uri(exe).AbsoluteUri + "\r\n", File.ReadAllText(shortcut));
@@ -106,7 +107,7 @@ namespace Renvolix.Tests
                     Assert.True(form.Visible);
                 }
                 Assert.Equal(1, dialogs);
-                Assert.False(Directory.Exists("Games"));
+                Assert.False(Directory.Exists(Path.Combine(path, "Renvolix")));
             }
         }
 

@@ -8,7 +8,7 @@ namespace Renvolix.Tests
     /// <summary>
     /// The update over HTTPS from openssl's file server on 127.0.0.1, whose certificate comes
     /// from a root made here: trusted with that root as trust.cer beside the updater, refused
-    /// without it.
+    /// without it or with another root.
     /// </summary>
     public class TrustTests
     {
@@ -31,6 +31,7 @@ namespace Renvolix.Tests
         {
             string certs = Host.Folder("certs");
             OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -keyout root.key -out root.pem -days 2 -subj /CN=Root");
+            OpenSsl(certs, "req -x509 -newkey rsa:2048 -nodes -keyout other.key -out other.pem -days 2 -subj /CN=Root");
             OpenSsl(certs, "req -newkey rsa:2048 -nodes -keyout site.key -out site.csr -subj /CN=127.0.0.1");
             File.WriteAllText(Path.Combine(certs, "san"), "subjectAltName=IP:127.0.0.1\n");
             OpenSsl(certs, "x509 -req -in site.csr -CA root.pem -CAkey root.key -CAcreateserial -out site.pem -days 2 -extfile san");
@@ -61,6 +62,11 @@ namespace Renvolix.Tests
 
                 string plain = Host.Client("plain");
                 Host.UpdaterUntil(plain, "Не удалось связаться с сервером", "--site", site, "--auto");
+
+                // Another root of the same name is not the one that signed the site.
+                string other = Host.Client("other");
+                File.Copy(Path.Combine(certs, "other.pem"), Path.Combine(other, "trust.cer"));
+                Host.UpdaterUntil(other, "Не удалось связаться с сервером", "--site", site, "--auto");
             }
         }
     }
