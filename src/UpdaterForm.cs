@@ -508,6 +508,7 @@ namespace Renvolix
                         step++;
                         SetStatus("Загрузка " + step + " из " + n + ": " + f.Path);
                         Download(f, LocalPath(f.Path), Reporter(before, dlTotal, clock));
+                        if (closing) return;
                         before += f.Size;
                         HashCached(LocalPath(f.Path), f.Sha256);
                     }
@@ -522,9 +523,11 @@ namespace Renvolix
                             && string.Equals(HashOf(gzPath, false), j.Gz.Sha256,
                                 StringComparison.OrdinalIgnoreCase);
                         if (!have) Download(j.Gz, gzPath, Reporter(before, dlTotal, clock));
+                        if (closing) return;
                         before += j.Gz.Size;
                         SetStatus("Распаковка " + j.TargetRel + "…");
                         Unpack(gzPath, LocalPath(j.TargetRel), j);
+                        if (closing) return;
                         // The hash cache is filled from the expected hash after a verified write,
                         // so the next start can skip rehashing the file.
                         HashCached(LocalPath(j.TargetRel), j.Sha);
@@ -819,6 +822,7 @@ namespace Renvolix
             SetStatus("Обновляем апдейтер…");
             string part = selfPath + ".new";
             Download(self, part, got => SetProgress(got, self.Size));
+            if (closing) return;
             string old = selfPath + ".old";
             // The running executable cannot be overwritten, but it can be renamed. The old copy is
             // moved to ".old", which the next Run deletes on startup.

@@ -1,6 +1,12 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Renvolix.Tests
@@ -118,6 +124,64 @@ namespace Renvolix.Tests
             {
                 Host.UpdaterUntil(client, "ОШИБКА: Не найден game.exe", "--site", site, "--auto");
             }
+        }
+
+        /// <summary>Runs an updater window in-process, in the build folder beside the test
+        /// runner, on a release of one file; with close, the window is closed half-way through
+        /// that file's download.</summary>
+        static void RunInProcess(string rel, byte[] data, bool close)
+        {
+            string site = "http://127.0.0.1:" + Host.FreePort(), sha;
+            using (SHA256 hash = SHA256.Create())
+                sha = System.BitConverter.ToString(hash.ComputeHash(data)).Replace("-", "");
+            using (HttpListener http = new HttpListener())
+            using (UpdaterForm form = new UpdaterForm(new[] { "--site", site, "--no-launch" }))
+            {
+                http.Prefixes.Add(site + "/");
+                http.Start();
+                form.Show();
+                Send(http, Encoding.UTF8.GetBytes("{\"version\":\"1\",\"files\":[{\"path\":\"" + rel
+                    + "\",\"size\":" + data.Length + ",\"sha256\":\"" + sha + "\"}]}"), null);
+                Send(http, data, close ? form : null);
+                ((Thread)typeof(UpdaterForm).GetField("worker", BindingFlags.Instance
+                    | BindingFlags.NonPublic).GetValue(form)).Join();
+            }
+        }
+
+        /// <summary>Answers the next request with the body, in two halves, closing the window
+        /// between them when one is given.</summary>
+        static void Send(HttpListener http, byte[] body, Form close)
+        {
+            System.IAsyncResult next = http.BeginGetContext(null, null);
+            Assert.True(next.AsyncWaitHandle.WaitOne(30000), "the updater sent no request");
+            HttpListenerResponse resp = http.EndGetContext(next).Response;
+            resp.ContentLength64 = body.Length;
+            resp.OutputStream.Write(body, 0, body.Length / 2);
+            if (close != null) close.Close();
+            resp.OutputStream.Write(body, body.Length / 2, body.Length - body.Length / 2);
+            resp.Close();
+        }
+
+        [Fact]
+        public void ClosingTheWindowDuringADownloadLeavesItToTheNextRun()
+        {
+            byte[] data = new byte[65536];
+            new System.Random(7).NextBytes(data);
+            // In-process the running program is the test runner: a self-update stops before it
+            // is renamed away.
+            string self = Application.ExecutablePath;
+            RunInProcess("Updater.exe", data, true);
+            Assert.True(File.Exists(self), "the running program was renamed away");
+            File.Delete(self + ".new.part");
+
+            // An outdated copy is neither replaced nor taken for the new file, and the next run
+            // replaces it.
+            string file = Path.Combine(Host.Folder("closing"), "data.bin");
+            File.WriteAllBytes(file, new byte[data.Length]);
+            RunInProcess("t/closing/data.bin", data, true);
+            Assert.Equal(new byte[data.Length], File.ReadAllBytes(file));
+            RunInProcess("t/closing/data.bin", data, false);
+            Assert.Equal(data, File.ReadAllBytes(file));
         }
     }
 }
