@@ -19,6 +19,8 @@ namespace Renvolix
         static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
         [System.Runtime.InteropServices.DllImport("gdi32.dll")]
         static extern IntPtr CreateRoundRectRgn(int left, int top, int right, int bottom, int w, int h);
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr handle);
 
         protected virtual string SiteBase { get { return ""; } }
 
@@ -88,8 +90,8 @@ namespace Renvolix
                 // to stay open as long as the Image lives. The resource stream is disposed right
                 // here. If the resource is missing, background stays null and OnPaint skips it.
                 Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvolix.bg.jpg");
+                MemoryStream ms = new MemoryStream();
                 using (s)
-                using (MemoryStream ms = new MemoryStream())
                 {
                     s.CopyTo(ms);
                     background = Image.FromStream(ms);
@@ -117,9 +119,14 @@ namespace Renvolix
         protected void ApplyRegion()
         {
             // CreateRoundRectRgn excludes the right and bottom edges, so adding 1 keeps the last
-            // pixel column and row visible. Failures are ignored, and the window then stays
-            // rectangular.
-            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 16, 16)); }
+            // pixel column and row visible. Region.FromHrgn copies the native region, which is
+            // then deleted. Failures are ignored, and the window then stays rectangular.
+            try
+            {
+                IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 16, 16);
+                Region = Region.FromHrgn(rgn);
+                DeleteObject(rgn);
+            }
             catch { }
         }
 
