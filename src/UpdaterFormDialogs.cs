@@ -42,9 +42,9 @@ namespace Renvolix
         /// </summary>
         protected void MakeDraggable(Control c)
         {
-            c.MouseDown += delegate(object s2, MouseEventArgs e2)
+            c.MouseDown += delegate(object sender, MouseEventArgs e)
             {
-                if (e2.Button != MouseButtons.Left) return;
+                if (e.Button != MouseButtons.Left) return;
                 ReleaseCapture();
                 SendMessage(Handle, 0xA1, 2, 0);
             };
