@@ -32,7 +32,7 @@ namespace Renvolix
         {
             if (bytes >= 1L << 30) return (bytes / (double)(1L << 30)).ToString("0.00") + " ГБ";
             if (bytes >= 1L << 20) return (bytes / (double)(1L << 20)).ToString("0.0") + " МБ";
-            return (bytes / (long)(1 << 10)) + " КБ";
+            return (bytes / (1 << 10)) + " КБ";
         }
 
         /// <summary>
