@@ -245,12 +245,12 @@ namespace Renvolix
         {
             mode = Mode;
             string cfg = Path.Combine(dir, "CONFIG.INI");
-            StringBuilder sb = new StringBuilder(32);
-            StringBuilder sb2 = new StringBuilder(32);
-            GetPrivateProfileString("VIDEO", "SIZE_X", "", sb, 32, cfg);
-            GetPrivateProfileString("VIDEO", "SIZE_Y", "", sb2, 32, cfg);
-            if (!int.TryParse(sb.ToString(), out w) || w <= 0) w = 1920;
-            if (!int.TryParse(sb2.ToString(), out h) || h <= 0) h = 1080;
+            StringBuilder sizeX = new StringBuilder(32);
+            StringBuilder sizeY = new StringBuilder(32);
+            GetPrivateProfileString("VIDEO", "SIZE_X", "", sizeX, 32, cfg);
+            GetPrivateProfileString("VIDEO", "SIZE_Y", "", sizeY, 32, cfg);
+            if (!int.TryParse(sizeX.ToString(), out w) || w <= 0) w = 1920;
+            if (!int.TryParse(sizeY.ToString(), out h) || h <= 0) h = 1080;
             string[] p = ReadSetting("LastSize").Split('x');
             int lw, lh;
             // A saved LastSize in the updater settings overrides the size in the game's
