@@ -211,7 +211,7 @@ namespace Renvolix
             if (!FakeScreen.IsEmpty) return FakeScreen;
             try
             {
-                // Per-monitor-aware context (-2) makes the metrics report physical pixels, not
+                // The system-DPI-aware context (-2) makes the metrics report physical pixels, not
                 // DPI-scaled ones. The previous context is always restored afterward.
                 IntPtr old = SetThreadDpiAwarenessContext(new IntPtr(-2));
                 try
